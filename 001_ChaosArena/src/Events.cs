@@ -2,6 +2,15 @@ using System.Drawing;
 
 namespace ChaosArena
 {
+    public enum EventEffect { None, Meteor, Pizza, Roulette, Teleport, Hammer, WallsShift, Duel }
+
+    /// <summary>Событие, идущее сейчас: до EndMs по часам симуляции.</summary>
+    public class ActiveEvent
+    {
+        public EventDef Def;
+        public long EndMs;
+    }
+
     /// <summary>Встроенный каталог игровых событий.</summary>
     public static class Events
     {

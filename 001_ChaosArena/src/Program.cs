@@ -92,7 +92,7 @@ namespace ChaosArena
                         // Test output goes to selftest.log, and the finally restores the console
                         // even if the tests throw.
                         Console.SetOut(log);
-                        try { Tests.Run(); }
+                        try { Environment.ExitCode = Tests.Run(); }
                         finally { Console.SetOut(oldOut); }
                     }
                     return;

@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 namespace ChaosArena {
+// Frame types from the client, and the server's refusal.
+public enum MsgType : byte { Hello = 1, Input = 2, BanReq = 3, Leave = 4, SetMode = 5, Ready = 6, Chat = 7, Reject = 21 }
+
 public static class Wire {
     public static bool ReadExact(Stream s, byte[] buf, int count) {
         int got = 0;

@@ -4,6 +4,15 @@ using System.Drawing;
 
 namespace ChaosArena
 {
+    // Sent as a byte in the welcome frame and the snapshot.
+    public enum GameMode : byte { Chaos = 0, BattleRoyale = 1 }
+
+    // Values of SimPlayer.State; 1 (waiting to respawn) has no name.
+    public static class PlayerState
+    {
+        public const byte Playing = 0, Banned = 2, Spectator = 3;
+    }
+
     public static class World
     {
         // Arena sizes: classic chaos arena, battle royale, respawn room.
