@@ -228,10 +228,11 @@ public static class ServerEntry {
         if (args.Length > 2) {
             string m = args[2].Trim().ToLowerInvariant();
             // "tps-br" matches both this check and the last one, and either way it ends up as
-            // BattleRoyale. A later match overrides an earlier one.
+            // BattleRoyale. A later match overrides an earlier one; the tps variants also turn on
+            // the third-person camera.
             if (m == "br" || m == "royale" || m == "battle" || m == "1" || m == "tps-br") mode = GameMode.BattleRoyale;
-            if (m == "tps" || m == "third" || m == "2") mode = GameMode.Chaos;
-            if (m == "tps-br" || m == "3") mode = GameMode.BattleRoyale;
+            if (m == "tps" || m == "third" || m == "2") { mode = GameMode.Chaos; third = true; }
+            if (m == "tps-br" || m == "3") { mode = GameMode.BattleRoyale; third = true; }
         }
         if (args.Length > 3) int.TryParse(args[3], out round);
         if (args.Length > 4) int.TryParse(args[4], out zoneStart);
