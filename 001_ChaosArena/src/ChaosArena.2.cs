@@ -54,7 +54,8 @@ public static class RoomsApi {
                               out RoomInfo room, out string error) {
         room = null; error = "";
         string body = "{\"name\":\"" + Esc(name) + "\",\"mode\":\"" + Esc(mode) +
-            "\",\"private\":" + (priv ? "true" : "false") + ",\"bots\":" + bots + "}";
+            "\",\"private\":" + (priv ? "true" : "false") + ",\"bots\":" + bots +
+            ",\"password\":\"" + Esc(password) + "\",\"camera\":\"" + (thirdPerson ? "tps" : "normal") + "\"}";
         string json = Request("POST", "/api/rooms", body);
         if (json == null) { error = "сайт недоступен"; return false; }
         Match id = Regex.Match(json, "\"id\"\\s*:\\s*\"([^\"]+)\"");

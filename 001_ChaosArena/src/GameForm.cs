@@ -590,7 +590,7 @@ namespace ChaosArena
                 Write(g, "HP " + me.Hp + "  ·  " + w.Name + " [" + w.Tag + "]", _font, me.Hp > 35 ? Pal.Text : Pal.Danger, 18, y);
                 Write(g, "убийств " + me.Kills + "  ·  смертей " + me.Deaths, _small, Pal.Dim, 18, y += 22);
             }
-            Write(g, World.ModeName((GameMode)s.Mode) + "  ·  " + (s.Phase == 0 ? "до конца раунда " + Clock(s.TimeLeft) : "перерыв"), _small, Pal.Accent, 18, y += 20);
+            Write(g, World.ModeName((GameMode)s.Mode) + "  ·  " + (s.Lobby ? "лобби" : s.Phase == 0 ? "до конца раунда " + Clock(s.TimeLeft) : "перерыв"), _small, Pal.Accent, 18, y += 20);
             if (s.HasZone && s.Zone != null)
             {
                 Write(g, "в игре " + s.AliveMain + "  ·  на арене возрождения " + s.AliveRespawn, _small, Pal.Text, 18, y += 20);

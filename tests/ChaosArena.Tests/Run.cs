@@ -43,13 +43,13 @@ namespace ChaosArena.Tests
 
         public static Proc Start(string exe, string args, params string[] env)
         {
-            return new Proc(exe, args, env);
+            return new Proc("mono", "\"" + exe + "\" " + args, env);
         }
 
         // runs to the end; the exit code and everything printed
         public static int Exe(out string output, string exe, string args, params string[] env)
         {
-            using (var p = new Proc(exe, args, env))
+            using (var p = Start(exe, args, env))
             {
                 if (!p.Process.WaitForExit(120000)) throw new TimeoutException(exe + " " + args);
                 p.Process.WaitForExit();
@@ -82,9 +82,9 @@ namespace ChaosArena.Tests
         public readonly Process Process;
         readonly StringBuilder _out = new StringBuilder();
 
-        public Proc(string exe, string args, string[] env)
+        public Proc(string program, string args, string[] env)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args)
+            var psi = new ProcessStartInfo(program, args)
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
