@@ -349,8 +349,7 @@ namespace ChaosArena
             SizeF a = ArenaSize(s, scene);
             float cx = a.Width / 2, cy = a.Height / 2, sx = ViewW / 2f, sy = ViewH / 2f;
             float k = Math.Min(ViewW / a.Width, ViewH / a.Height), rot = 0;
-            bool chase = ChaseView(s, me);
-            if (chase)
+            if (ChaseView(s, me))
             {
                 cx = me.X; cy = me.Y; sy = ViewH * 0.64f; k = 1f;
                 rot = -90f - _aim * 180f / MathX.Pi;

@@ -63,7 +63,7 @@ namespace ChaosArena
         string ReadHead()
         {
             var sb = new StringBuilder();
-            while (!sb.ToString().EndsWith("\r\n\r\n"))
+            while (sb.Length < 4 || sb.ToString(sb.Length - 4, 4) != "\r\n\r\n")
             {
                 int b = _net.ReadByte();
                 if (b < 0 || sb.Length > 16384) throw new IOException("WebSocket-шлюз оборвал ответ: " + sb.ToString().Split('\r')[0]);
