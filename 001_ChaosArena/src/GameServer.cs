@@ -196,8 +196,10 @@ namespace ChaosArena
                     w.Write(Sim.Resp.W); w.Write(Sim.Resp.H);
                 });
             }
-            lock (_connLock) _conns.Add(conn);
+            // The welcome is queued before the connection joins the broadcast list, so no snapshot
+            // can reach the client ahead of it.
             conn.Enqueue(welcome);
+            lock (_connLock) _conns.Add(conn);
             Say("+ " + name + " (" + conn.IP + ")");
             BroadcastRoster();
             return true;

@@ -282,9 +282,10 @@ namespace ChaosArena
                 Check(moved > 10f, "стены сдвинулись (суммарно " + (int)moved + " px)");
                 // никто не застрял в стене
                 bool stuck = false;
+                // a dead player waits for respawn where it fell, out of the game, so a wall may cover it
                 foreach (var p in sim.Players)
                     foreach (var w in sim.Main.Walls)
-                        if (w.Contains(p.X, p.Y)) stuck = true;
+                        if (p.Alive && w.Contains(p.X, p.Y)) stuck = true;
                 Check(!stuck, "после сдвига никто не остался внутри стены");
                 // The layout version must keep increasing after the shift so clients can tell the
                 // walls changed.

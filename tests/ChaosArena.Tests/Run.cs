@@ -15,7 +15,7 @@ namespace ChaosArena.Tests
     // Programs started as processes under Mono, and waiting helpers.
     static class Run
     {
-        public static readonly string Here = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string Here = Path.GetDirectoryName(typeof(Run).Assembly.Location);
         public static readonly string Root = Path.GetFullPath(Path.Combine(Here, "../../../../.."));
         public static readonly string Config = new DirectoryInfo(Here.TrimEnd('/')).Parent.Name;
 

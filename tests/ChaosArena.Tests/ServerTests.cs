@@ -81,6 +81,7 @@ namespace ChaosArena.Tests
         {
             int port = Run.FreePort();
             string log = Path.Combine(Run.Here, "server-" + port + ".log");
+            File.Delete(log);
             using (var p = Run.Start(Path.Combine(Run.Here, "ChaosArena.exe"), "--server " + port + " 2 --mode br", "CHAOS_ALLOW_GUEST", "1"))
             {
                 Assert.True(Run.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("хост на порту " + port), 15000), p.Output);
