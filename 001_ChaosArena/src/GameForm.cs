@@ -164,13 +164,9 @@ namespace ChaosArena
                 else if (e.KeyCode == Keys.Back && _chatText.Length > 0) _chatText = _chatText.Substring(0, _chatText.Length - 1);
                 return;
             }
+            if (HoldKey(e.KeyCode, true)) return;
             switch (e.KeyCode)
             {
-                case Keys.W: _up = true; break;
-                case Keys.S: _down = true; break;
-                case Keys.A: _left = true; break;
-                case Keys.D: _right = true; break;
-                case Keys.Tab: _table = true; break;
                 case Keys.Enter:
                     _chatOpen = true; _chatText = "";
                     _up = _down = _left = _right = _fire = false;
@@ -186,14 +182,22 @@ namespace ChaosArena
         protected override void OnKeyUp(KeyEventArgs e)
         {
             base.OnKeyUp(e);
-            switch (e.KeyCode)
+            HoldKey(e.KeyCode, false);
+        }
+
+        // клавиши, которые действуют, пока их держат
+        bool HoldKey(Keys k, bool down)
+        {
+            switch (k)
             {
-                case Keys.W: _up = false; break;
-                case Keys.S: _down = false; break;
-                case Keys.A: _left = false; break;
-                case Keys.D: _right = false; break;
-                case Keys.Tab: _table = false; break;
+                case Keys.W: _up = down; break;
+                case Keys.S: _down = down; break;
+                case Keys.A: _left = down; break;
+                case Keys.D: _right = down; break;
+                case Keys.Tab: _table = down; break;
+                default: return false;
             }
+            return true;
         }
 
         protected override void OnKeyPress(KeyPressEventArgs e)
