@@ -4,6 +4,8 @@
 # No AppDomain: unloading one hangs Mono at times while sockets and windows are still open.
 set -e
 cd "$(dirname "$0")"
+# no sound card here: ALSA's default device is the null one (stubs/alsa-null.conf)
+export ALSA_CONFIG_PATH="$PWD/stubs/alsa-null.conf"
 dotnet build ChaosArena.slnx -c Release
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"

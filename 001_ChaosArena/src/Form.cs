@@ -94,10 +94,10 @@ namespace ChaosArena
             ipl.Font = new System.Drawing.Font("Segoe UI", 8);
             Controls.Add(ipl);
 
-            var acc = new Label { Text = "Аккаунт: " + Session.Login, ForeColor = Pal.Accent,
+            _account = new Label { Text = "Аккаунт: " + Session.Login, ForeColor = Pal.Accent,
                 Font = new System.Drawing.Font("Segoe UI", 9.5f, FontStyle.Bold) };
-            acc.SetBounds(444, 34, 220, 22);
-            Controls.Add(acc);
+            _account.SetBounds(444, 34, 220, 22);
+            Controls.Add(_account);
             var btnFriends = MakeButton("ДРУЗЬЯ", 676, 26, 82, 28);
             btnFriends.Font = new System.Drawing.Font("Segoe UI", 8.5f, FontStyle.Bold);
             btnFriends.Click += delegate
@@ -319,7 +319,7 @@ namespace ChaosArena
             {
                 if (login.ShowDialog() == DialogResult.OK)
                 {
-                    if (_status != null) _status.Text = "Аккаунт: " + Session.Login;
+                    _account.Text = "Аккаунт: " + Session.Login;
                     Show();
                 }
                 else
@@ -572,6 +572,7 @@ namespace ChaosArena
         }
 
         ListBox _sessions;
+        Label _account;
         Label _status;
         TextBox _ip;
         CheckBox _sound;

@@ -113,8 +113,8 @@ namespace ChaosArena
         {
             lock (_simLock)
             {
-                // A non-positive value leaves that timing unchanged.
-                if (holdMs > 0) Sim.ZoneHoldMs = holdMs;
+                // A non-positive value leaves that timing unchanged; a new hold restarts the current one.
+                if (holdMs > 0) { Sim.ZoneHoldMs = holdMs; Sim.ZoneHoldUntil = Sim.Now + holdMs; }
                 if (shrinkMs > 0) Sim.ZoneShrinkMs = shrinkMs;
             }
         }

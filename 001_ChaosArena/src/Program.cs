@@ -123,12 +123,13 @@ namespace ChaosArena
                 }
             }
 
+            // Before any window: SetCompatibleTextRenderingDefault throws once one exists.
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
             // The update check runs only for launches that open a window for play.
             bool interactive = args == null || args.Length == 0 || args[0] == "--host" || args[0] == "--join";
             if (interactive && UpdateChecker.RunIfUpdateAvailable(args)) return;
 
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
             Auth.LoadSession();
             if (!Session.Has)
             {

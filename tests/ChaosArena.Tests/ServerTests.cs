@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ChaosArena.Tests
 {
-    // ChaosArenaServer.exe and ChaosArena.exe --server as processes, joined by the game's own client.
+    // ChaosArenaServer.exe, ChaosArena.exe --server and GameServer itself, joined by the game's own client.
     public class ServerTests
     {
         static readonly string Server = Run.Bin("001_ChaosArena", "ChaosArenaServer.exe");
@@ -73,6 +73,20 @@ namespace ChaosArena.Tests
                 Assert.True(p.WaitOutput("отладочно включено событие: " + fog.Name, 15000), p.Output);
                 using (var c = Join(port))
                     Assert.True(c.Latest.Events.Exists(e => e.Id == fog.Id) && c.Latest.Fog);
+            }
+        }
+
+        [Fact]
+        public void ZoneHoldSetAfterStartHoldsTheFirstZone()
+        {
+            int port = Run.FreePort();
+            string err;
+            using (var server = new GameServer())
+            {
+                Assert.True(server.Start(port, "Тест", 0, GameMode.BattleRoyale, 0, out err), err);
+                server.SetZoneTiming(60000, 0);
+                using (var c = Join(port))
+                    Assert.True(c.Latest.Zone.Stage == 0 && c.Latest.Zone.MsLeft > 50000, "осталось " + c.Latest.Zone.MsLeft);
             }
         }
 
