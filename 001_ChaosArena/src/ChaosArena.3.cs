@@ -224,7 +224,8 @@ public static class UpdateChecker
         // The script deletes its own file last; running (goto) first ends the batch context, so
         // cmd does not try to read more lines from the file it just removed.
         sb.AppendLine("(goto) 2>nul & del \"%~f0\"");
-        File.WriteAllText(bat, sb.ToString(), Encoding.Default);
+        // cmd reads a script in the OEM code page, not the ANSI one
+        File.WriteAllText(bat, sb.ToString(), Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
         ProcessStartInfo psi = new ProcessStartInfo("cmd.exe", "/c \"" + bat + "\"");
         psi.CreateNoWindow = true; psi.UseShellExecute = false;
         Process.Start(psi);
@@ -296,6 +297,7 @@ public static class UpdateChecker
         /// Written by the worker thread before it posts Close, and read after ShowDialog returns.
         /// </summary>
         private readonly Exception[] _error = new Exception[1];
+        private volatile bool _done;
         public ProgressForm(string text, Action work)
         {
             _work = work;
@@ -317,13 +319,15 @@ public static class UpdateChecker
                 {
                     try { _work(); }
                     catch (Exception ex) { _error[0] = ex; }
+                    _done = true;
                     // Close has to run on the UI thread; the try covers the form's handle already
                     // being gone.
                     try { BeginInvoke((Action)delegate() { Close(); }); } catch { }
                 }) { IsBackground = true }.Start();
             };
         }
-        public Exception Error { get { return _error[0]; } }
+        // closed by the user before the work ended: the work counts as failed
+        public Exception Error { get { return _error[0] ?? (_done ? null : new OperationCanceledException("загрузка прервана")); } }
     }
 }
 

@@ -169,8 +169,8 @@ namespace ChaosArena
             lock (_lock)
             {
                 // A null result is cached too, so a rejected or unreachable check is not retried
-                // for 45 s.
-                if (_cacheAt.TryGetValue(token, out at) && Environment.TickCount - at < Auth.CacheMs)
+                // for 45 s. The unsigned difference stays right when the tick count wraps.
+                if (_cacheAt.TryGetValue(token, out at) && (uint)(Environment.TickCount - at) < Auth.CacheMs)
                     return _cache[token];
             }
             // Two callers with the same uncached token can both query the server. The later answer

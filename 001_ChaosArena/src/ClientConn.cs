@@ -14,6 +14,7 @@ public class ClientConn {
     public bool Closed;
     public bool Joined;
     private readonly object _writeLock = new object();
+    private readonly object _closeLock = new object();
     private readonly GameServer _server;
     private readonly BlockingCollection<byte[]> _outQueue;
     private Thread _writerThread;
@@ -67,9 +68,9 @@ public class ClientConn {
             string accountLogin = Auth.Verify(token);                      // вошел на сайте → это его аккаунт
             if (accountLogin == null) {
                 if (!Auth.AllowGuests) { SendReject(string.IsNullOrEmpty(token) ? "Нужна регистрация: войди в лобби на сайте" : "Сессия истекла или не принята сервером — войди заново"); return; }
-                accountLogin = nick;                                       // гостевой режим — без входа
+                accountLogin = "Гость " + nick;                            // гостевой режим — без входа; пометка не даёт выдать себя за аккаунт
             }
-            if (string.IsNullOrEmpty(accountLogin)) accountLogin = nick;
+            if (string.IsNullOrEmpty(accountLogin)) accountLogin = "Гость " + nick;
             if (!_server.Join(this, accountLogin, skin)) return;
 
             while (!Closed) {
@@ -89,8 +90,8 @@ public class ClientConn {
     }
 
     public void Close(string why) {
-        if (Closed) return;
-        Closed = true;
+        // reader and writer can both end at once: only one of them closes
+        lock (_closeLock) { if (Closed) return; Closed = true; }
         try { _outQueue.CompleteAdding(); } catch { }
         try { Tcp.Close(); } catch { }
         _server.OnConnClosed(this, why);

@@ -120,7 +120,7 @@ namespace ChaosArena
             Ev(l, "ПРУЖИНА", "Скорость +40%, отбрасывание ×2", 8000, 6, 0x9CFFB0, new EventMods { SpeedMul = 1.4f, KnockMul = 2f }, EventEffect.None, 0);
             Ev(l, "МАЛЕНЬКИЕ И ЗЛЫЕ", "Размер ×0.7, урон +50%, скорость +20%", 9000, 6, 0x9CFFB0, new EventMods { SizeMul = 0.7f, DmgMul = 1.5f, SpeedMul = 1.2f }, EventEffect.None, 0);
             Ev(l, "БОЛЬШИЕ И ДОБРЫЕ", "Размер ×1.5, урон −20%, скорость −10%", 9000, 5, 0xCBA0FF, new EventMods { SizeMul = 1.5f, DmgMul = 0.8f, SpeedMul = 0.9f }, EventEffect.None, 0);
-            Ev(l, "ТИХАЯ СМЕРТЬ", "Туман, скорость −10%, урон +40%", 9000, 5, 0xA0A8B8, new EventMods { SpeedMul = 0.9f, DmgMul = 1.4f }, EventEffect.None, 0);
+            Ev(l, "ТИХАЯ СМЕРТЬ", "Туман, скорость −10%, урон +40%", 9000, 5, 0xA0A8B8, new EventMods { Fog = true, SpeedMul = 0.9f, DmgMul = 1.4f }, EventEffect.None, 0);
             Ev(l, "ОГНЕННЫЙ АД", "Урон +60%, перезарядка ×0.6, без регена", 7000, 4, 0xFF5C7A, new EventMods { DmgMul = 1.6f, CdMul = 0.6f, NoRegen = true }, EventEffect.None, 0);
             Ev(l, "АРЕНА СТАЛИ", "Скорость +20%, перезарядка ×0.8, разброс ×0.7, урон +20%", 9000, 5, 0x9BE7FF, new EventMods { SpeedMul = 1.2f, CdMul = 0.8f, SpreadMul = 0.7f, DmgMul = 1.2f }, EventEffect.None, 0);
             Ev(l, "ЛЮТАЯ ПЯТНИЦА", "Скорость +30%, урон +30%, размер ×1.1", 8000, 6, 0xFF8A6B, new EventMods { SpeedMul = 1.3f, DmgMul = 1.3f, SizeMul = 1.1f }, EventEffect.None, 0);

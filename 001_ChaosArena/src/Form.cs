@@ -184,8 +184,7 @@ namespace ChaosArena
 
             Sfx.Init();
             // One refresh now, then one every 3 s. The timer ticks on the UI thread, so each
-            // RoomsApi.List call holds the form until it returns. It also keeps ticking while the
-            // game dialog is open.
+            // RoomsApi.List call holds the form until it returns; PlayGame stops it for the match.
             RefreshRooms();
             _timer = new System.Windows.Forms.Timer { Interval = 3000 };
             _timer.Tick += delegate { RefreshRooms(); };
@@ -245,7 +244,7 @@ namespace ChaosArena
             };
             // Cancel changes nothing. If anything below throws, the previous avatar bytes and
             // preview stay as they were.
-            if (ofd.ShowDialog() != DialogResult.OK) return;
+            if (ofd.ShowDialog() != DialogResult.OK) { ofd.Dispose(); return; }
             try
             {
                 // режем до квадрата по центру и сжимаем до 64×64
@@ -268,9 +267,11 @@ namespace ChaosArena
                         // an avatar is loaded.
                         _avatarBytes = ms.ToArray();
                     }
-                    // The preview keeps dst, so dst is not disposed here. The source file is
-                    // released when src is disposed.
+                    // The preview keeps dst, so dst is not disposed here, only the bitmap it
+                    // replaces. The source file is released when src is disposed.
+                    var old = _avatarPreview.Image;
                     _avatarPreview.Image = dst;
+                    if (old != null) old.Dispose();
                     // Integer division, so a PNG under 1024 bytes shows 0 KB.
                     _avatarHint.Text = "аватарка загружена (" + (_avatarBytes.Length / 1024) + " КБ)";
                     _avatarHint.ForeColor = Pal.Good;
@@ -280,12 +281,14 @@ namespace ChaosArena
             {
                 MessageBox.Show("Не удалось загрузить аватарку: " + ex.Message, "ХАОС-АРЕНА");
             }
+            finally { ofd.Dispose(); }
         }
 
         void RefreshRooms()
         {
             // не дёргаем список, пока игрок в него тыкает — иначе он слетает к тому месту
-            if (Environment.TickCount - _listTouchedAt < 4000 && _sessions.Items.Count > 0) return;
+            // (the unsigned difference stays right when the tick count wraps)
+            if ((uint)(Environment.TickCount - _listTouchedAt) < 4000 && _sessions.Items.Count > 0) return;
 
             string err;
             // err must come back non-null, with empty meaning success, and rooms must be non-null;
@@ -544,6 +547,9 @@ namespace ChaosArena
             // камеру задаёт комната; CHAOS_TPS=1 включает вид от третьего лица принудительно
             client.ForceTps = _pendingTps
                               || Environment.GetEnvironmentVariable("CHAOS_TPS") == "1";
+            // the room's choice holds for this one connection only
+            _pendingRoomId = "";
+            _pendingTps = false;
             if (!client.Connect(host, port, PlayerName(), _avatarBytes))
             {
                 SetBusy(false, "Не вышло: " + client.Error);
@@ -561,9 +567,13 @@ namespace ChaosArena
             var game = new GameForm(client, server, PlayerName(), where);
             game.RoomId = client.RoomId;
             Hide();
+            // The room list would call the site on the UI thread in the middle of the match.
+            _timer.Stop();
             // Blocks until the match window closes. Only then are client and server disposed and
             // the menu shown again and refreshed.
             game.ShowDialog();
+            game.Dispose();
+            _timer.Start();
             client.Dispose();
             if (server != null) server.Dispose();
             Show();

@@ -129,6 +129,8 @@ namespace ChaosArena
                 return true;
             }
             catch (Exception ex) { Error = "Ошибка подключения: " + ex.Message; return false; }
+            // a failed handshake leaves nothing open
+            finally { if (!Connected) Dispose(); }
         }
 
         /// <summary>
@@ -198,7 +200,8 @@ namespace ChaosArena
             {
                 Connected = false;
                 _closed = true;
-                try { _tcp.Close(); } catch { }
+                // over WebSocket there is no TcpClient here, only the stream
+                try { if (_tcp != null) _tcp.Close(); else _stream.Close(); } catch { }
                 OnDisconnected?.Invoke(deathReason);
             }
         }
@@ -262,7 +265,7 @@ namespace ChaosArena
             catch { }
             _closed = true;
             Connected = false;
-            try { if (_tcp != null) _tcp.Close(); } catch { }
+            try { if (_tcp != null) _tcp.Close(); else if (_stream != null) _stream.Close(); } catch { }
         }
     }
 }

@@ -163,7 +163,10 @@ namespace ChaosArena
         {
             string name = CleanName(rawName);
             string reason;
-            if (IsBanned(conn.IP, name, out reason))
+            bool banned;
+            // ban requests write the table under the sim lock
+            lock (_simLock) banned = IsBanned(conn.IP, name, out reason);
+            if (banned)
             {
                 conn.SendReject(reason);
                 return false;

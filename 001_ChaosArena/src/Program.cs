@@ -115,9 +115,12 @@ namespace ChaosArena
                     int port = 7777;
                     int bots = 4;
                     string name = Environment.UserName;
-                    if (args.Length > 1) int.TryParse(args[1], out port);
-                    if (args.Length > 2) int.TryParse(args[2], out bots);
-                    if (args.Length > 3 && !string.IsNullOrEmpty(args[3])) name = args[3];
+                    // port, bots and name stand before the first option
+                    int given = 1;
+                    while (given < args.Length && !args[given].StartsWith("--")) given++;
+                    if (given > 1) int.TryParse(args[1], out port);
+                    if (given > 2) int.TryParse(args[2], out bots);
+                    if (given > 3 && !string.IsNullOrEmpty(args[3])) name = args[3];
                     RunQuickHost(port, bots, name, mode, roundSeconds, avatar, zoneHold, zoneShrink, zoneRadius);
                     return;
                 }
@@ -222,7 +225,7 @@ namespace ChaosArena
                 int parsed;
                 if (int.TryParse(target.Substring(colon + 1), out parsed)) port = parsed;
             }
-            string name = args.Length > 2 ? args[2] : Environment.UserName;
+            string name = args.Length > 2 && !args[2].StartsWith("--") ? args[2] : Environment.UserName;
             if (string.IsNullOrEmpty(name)) name = "Игрок";
 
             Application.EnableVisualStyles();

@@ -59,8 +59,9 @@ namespace ChaosArena
             long now = Environment.TickCount;
             long last;
             // Throttle per name: a call within minGapMs of the last accepted play is dropped and
-            // does not move the timestamp. A gap of 0 never throttles.
-            if (LastPlay.TryGetValue(name, out last) && now - last < minGapMs) return;
+            // does not move the timestamp. A gap of 0 never throttles. The unsigned difference
+            // stays right when the tick count wraps.
+            if (LastPlay.TryGetValue(name, out last) && (uint)(now - last) < minGapMs) return;
             LastPlay[name] = now;
 
             try

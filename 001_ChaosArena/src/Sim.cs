@@ -238,7 +238,7 @@ namespace ChaosArena
         public LobbyInfo LobbyState()
         {
             var info = new LobbyInfo();
-            info.InLobby = LobbyMode && Phase != 0;
+            info.InLobby = LobbyMode && !RoundStarted;
             info.Ready = 0;
             info.Total = 0;
             info.Spectators = 0;
@@ -388,9 +388,8 @@ namespace ChaosArena
                     TeleportAll();
                     break;
                 case EventEffect.Roulette:
-                    // The first reroll happens now. The timer is set to Now, so the next due check
-                    // fires as soon as RouletteOn is set.
-                    NextRouletteAt = Now;
+                    // The first reroll happens now, the next one a period later.
+                    NextRouletteAt = Now + Math.Max(300, def.PeriodMs);
                     RerollAll();
                     break;
                 case EventEffect.Meteor:

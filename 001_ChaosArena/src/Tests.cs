@@ -520,17 +520,18 @@ namespace ChaosArena
                 // the default, so later tests see normal settings.
                 try
                 {
-                    var server = new GameServer();
-                    string err;
-                    bool st = server.Start(7931, "Тест", 0, GameMode.Chaos, 0, out err);
-                    Check(st, "сервер поднялся");
-                    if (!st) return;
-                    Thread.Sleep(250);
-                    var c = new GameClient();
-                    // The guest connects with an empty avatar.
-                    bool ok = c.Connect("127.0.0.1", 7931, "Гость", new byte[0]);
-                    Check(!ok && c.Error != null, "гостя отклонили: " + c.Error);
-                    server.Dispose();
+                    using (var server = new GameServer())
+                    using (var c = new GameClient())
+                    {
+                        string err;
+                        bool st = server.Start(7931, "Тест", 0, GameMode.Chaos, 0, out err);
+                        Check(st, "сервер поднялся");
+                        if (!st) return;
+                        Thread.Sleep(250);
+                        // The guest connects with an empty avatar.
+                        bool ok = c.Connect("127.0.0.1", 7931, "Гость", new byte[0]);
+                        Check(!ok && c.Error != null, "гостя отклонили: " + c.Error);
+                    }
                 }
                 finally { Auth.AllowGuests = save; Auth.ApiBase = Environment.GetEnvironmentVariable("CHAOS_API_URL") ?? "http://127.0.0.1:3002"; }
             });

@@ -26,6 +26,29 @@ namespace ChaosArena.Tests
                     for (int x = 0; x < bmp.Width && !varied; x += 7) varied = bmp.GetPixel(x, y) != first;
                 Assert.True(varied, "картинка одного цвета");
             }
+            // an option right after --host: the default port and bots stay
+            File.Delete(png);
+            code = Run.Exe(out output, Path.Combine(Run.Here, "ChaosArena.exe"),
+                "--host --mode br --autoshot \"" + png + "\" --autoshot-frames 30",
+                "CHAOS_ALLOW_GUEST", "1", "CHAOS_SESSION_DIR", Run.TempDir());
+            Assert.True(code == 0 && File.Exists(png), output);
+        }
+
+        [Fact]
+        public void JoinByAddressPlaysUnderOwnName()
+        {
+            int port = Run.FreePort();
+            string png = Path.Combine(Run.TempDir(), "join.png"), output;
+            using (var server = Run.Start(Run.Bin("001_ChaosArena", "ChaosArenaServer.exe"), port + " 1", "CHAOS_ALLOW_GUEST", "1"))
+            {
+                Assert.True(server.WaitOutput("Ctrl+C", 15000), server.Output);
+                int code = Run.Exe(out output, Path.Combine(Run.Here, "ChaosArena.exe"),
+                    "--join 127.0.0.1:" + port + " --autoshot \"" + png + "\" --autoshot-frames 30", "CHAOS_SESSION_DIR", Run.TempDir());
+                Assert.True(code == 0 && File.Exists(png), output);
+                // with no name given, the user's own stands; not the option after the address
+                Assert.True(server.WaitOutput("+ Гость ", 5000), server.Output);
+                Assert.DoesNotContain("--autoshot", server.Output);
+            }
         }
 
         class KeyedGameForm : GameForm

@@ -37,6 +37,8 @@ namespace ChaosArena.Tests
             string shift = events.First(l => l.StartsWith(Events.ByEffect(EventEffect.WallsShift).Id + "\t"));
             Assert.Contains("\tWallsShift\t", shift);
             Assert.EndsWith("\tFalse\tFalse", shift.TrimEnd('\r'));
+            // every event that promises fog sets it (column Fog)
+            Assert.Equal("True", events.First(l => l.Contains("\tТИХАЯ СМЕРТЬ\t")).Split('\t')[13]);
         }
 
         [Fact]

@@ -13,8 +13,10 @@ namespace ChaosArena.Tests
         {
             Auth.AllowGuests = true;
             var c = new GameClient();
-            Assert.True(c.Connect("127.0.0.1", port, "Гость", null), c.Error);
+            // a guest may take an account's login as nick, but plays marked as a guest
+            Assert.True(c.Connect("127.0.0.1", port, "аня", null), c.Error);
             Assert.True(Run.WaitFor(() => c.Latest != null, 5000), "снимка нет");
+            Assert.Equal("Гость аня", c.Latest.Find(c.MyId).Name);
             return c;
         }
 
@@ -74,6 +76,22 @@ namespace ChaosArena.Tests
                 using (var c = Join(port))
                     Assert.True(c.Latest.Events.Exists(e => e.Id == fog.Id) && c.Latest.Fog);
             }
+        }
+
+        [Fact]
+        public void RouletteRerollsOnlyOncePerPeriod()
+        {
+            var sim = new Sim(GameMode.Chaos, 5);
+            sim.AddPlayer("Первый");
+            sim.AddPlayer("Второй");
+            var roulette = Events.ByEffect(EventEffect.Roulette);
+            sim.ForceEvent(roulette.Id);
+            var rolled = sim.Players.ConvertAll(p => p.WeaponId);
+            sim.Now += 16;
+            sim.Tick(0.016f);
+            Assert.Equal(rolled, sim.Players.ConvertAll(p => p.WeaponId));
+            while (sim.Now < roulette.PeriodMs + 16) { sim.Now += 16; sim.Tick(0.016f); }
+            Assert.NotEqual(rolled, sim.Players.ConvertAll(p => p.WeaponId));
         }
 
         [Fact]
