@@ -246,7 +246,8 @@ namespace ChaosArenaSetup
                 // The batch file deletes itself. Running (goto) first ends the batch context, so
                 // cmd does not try to read more lines from the deleted file.
                 sb.AppendLine("(goto) 2>nul & del \"%~f0\"");
-                File.WriteAllText(scriptPath, sb.ToString(), Encoding.Default);
+                // cmd reads a script in the OEM code page, not the ANSI one
+                File.WriteAllText(scriptPath, sb.ToString(), Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
                 // CreateNoWindow only takes effect with UseShellExecute set to false.
                 Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + scriptPath + "\"") { CreateNoWindow = true, UseShellExecute = false });
             }

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text;
 using Microsoft.Win32;
 using Xunit;
 
@@ -27,6 +28,11 @@ namespace ChaosArena.Tests
                 Assert.Equal(dir, key.GetValue("InstallLocation"));
                 Assert.Equal("\"" + Path.Combine(dir, "Uninstall.exe") + "\" --uninstall", key.GetValue("UninstallString"));
             }
+
+            // from inside the folder the removal goes to a cmd.exe script (Windows only), which
+            // cmd reads in the OEM code page: ru-RU's 866 for the Cyrillic folder
+            Run.Exe(out output, Path.Combine(dir, "Uninstall.exe"), "--uninstall --silent", env[0], env[1], env[2], env[3], "LANG", "ru_RU.UTF-8");
+            Assert.Contains("rd /s /q \"" + dir + "\"", File.ReadAllText(Path.Combine(tmp, "chaos-uninstall.cmd"), Encoding.GetEncoding(866)));
 
             Assert.True(Run.Exe(out output, setup, "--uninstall --silent", env) == 0, output);
             Assert.False(Directory.Exists(dir));
