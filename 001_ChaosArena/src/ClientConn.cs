@@ -68,8 +68,8 @@ public class ClientConn {
             string accountLogin = Auth.Verify(token);                      // вошел на сайте → это его аккаунт
             if (accountLogin == null) {
                 if (!Auth.AllowGuests) { SendReject(string.IsNullOrEmpty(token) ? "Нужна регистрация: войди в лобби на сайте" : "Сессия истекла или не принята сервером — войди заново"); return; }
-                accountLogin = "Гость " + nick;                            // гостевой режим — без входа; пометка не даёт выдать себя за аккаунт
             }
+            // гостевой режим — без входа; пометка не даёт выдать себя за аккаунт
             if (string.IsNullOrEmpty(accountLogin)) accountLogin = "Гость " + nick;
             if (!_server.Join(this, accountLogin, skin)) return;
 
