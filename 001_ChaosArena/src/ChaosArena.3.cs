@@ -295,9 +295,10 @@ public static class UpdateChecker
         private readonly Action _work;
         /// <summary>
         /// Written by the worker thread before it posts Close, and read after ShowDialog returns.
+        /// Until the work ends it holds a cancellation: a window closed by the user before then
+        /// counts as failed.
         /// </summary>
-        private readonly Exception[] _error = new Exception[1];
-        private volatile bool _done;
+        private readonly Exception[] _error = { new OperationCanceledException("загрузка прервана") };
         public ProgressForm(string text, Action work)
         {
             _work = work;
@@ -317,17 +318,15 @@ public static class UpdateChecker
                 // A background thread does not keep the process alive if the form goes away first.
                 new Thread(delegate()
                 {
-                    try { _work(); }
+                    try { _work(); _error[0] = null; }
                     catch (Exception ex) { _error[0] = ex; }
-                    _done = true;
                     // Close has to run on the UI thread; the try covers the form's handle already
                     // being gone.
                     try { BeginInvoke((Action)delegate() { Close(); }); } catch { }
                 }) { IsBackground = true }.Start();
             };
         }
-        // closed by the user before the work ended: the work counts as failed
-        public Exception Error { get { return _error[0] ?? (_done ? null : new OperationCanceledException("загрузка прервана")); } }
+        public Exception Error { get { return _error[0]; } }
     }
 }
 
