@@ -39,7 +39,7 @@ namespace ChaosArena.Tests
         {
             int port = Run.FreePort();
             string png = Path.Combine(Run.TempDir(), "join.png"), output;
-            using (var server = Run.Start(Run.Bin("001_ChaosArena", "ChaosArenaServer.exe"), port + " 1", "CHAOS_ALLOW_GUEST", "1"))
+            using (var server = Run.Start(Run.Bin("ChaosArena", "ChaosArenaServer.exe"), port + " 1", "CHAOS_ALLOW_GUEST", "1"))
             {
                 Assert.True(server.WaitOutput("Ctrl+C", 15000), server.Output);
                 int code = Run.Exe(out output, Path.Combine(Run.Here, "ChaosArena.exe"),

@@ -7,7 +7,7 @@ namespace ChaosArena.Tests
     // ChaosArenaServer.exe, ChaosArena.exe --server and GameServer itself, joined by the game's own client.
     public class ServerTests
     {
-        static readonly string Server = Run.Bin("001_ChaosArena", "ChaosArenaServer.exe");
+        static readonly string Server = Run.Bin("ChaosArena", "ChaosArenaServer.exe");
 
         static GameClient Join(int port)
         {

@@ -14,11 +14,11 @@ namespace ChaosArena.Tests
         public void SilentInstallThenUninstall()
         {
             string tmp = Run.TempDir(), dir = Path.Combine(tmp, "Игра");
-            string setup = Run.Bin("002_ChaosArenaSetup", "ChaosArenaSetup.exe"), output;
+            string setup = Run.Bin("ChaosArenaSetup", "ChaosArenaSetup.exe"), output;
             string[] env = { "CHAOS_INSTALL_DIR", dir, "CHAOS_TEMP_DIR", tmp };
 
             Assert.True(Run.Exe(out output, setup, "--silent", env) == 0, output);
-            Assert.Equal(File.ReadAllBytes(Run.Bin("001_ChaosArena", "ChaosArena.exe")), File.ReadAllBytes(Path.Combine(dir, "ChaosArena.exe")));
+            Assert.Equal(File.ReadAllBytes(Run.Bin("ChaosArena", "ChaosArena.exe")), File.ReadAllBytes(Path.Combine(dir, "ChaosArena.exe")));
             Assert.True(File.Exists(Path.Combine(dir, "Uninstall.exe")));
             Assert.Equal("3.0.0", File.ReadAllText(Path.Combine(dir, "version.txt")));
             using (var key = Registry.CurrentUser.OpenSubKey(UninstallKey))

@@ -8,7 +8,7 @@ namespace ChaosArena.Tests
     // The game's own site clients (Auth, RoomsApi, GameClient, UpdateChecker) against stubs/site.py.
     public class SiteTests : IDisposable
     {
-        static readonly string Server = Run.Bin("001_ChaosArena", "ChaosArenaServer.exe");
+        static readonly string Server = Run.Bin("ChaosArena", "ChaosArenaServer.exe");
         readonly int _port = Run.FreePort();
         readonly Proc _site;
 
