@@ -4,6 +4,40 @@ namespace ChaosArena
 {
     public enum EventEffect { None, Meteor, Pizza, Roulette, Teleport, Hammer, WallsShift, Duel }
 
+    // Модификаторы, которые событие накладывает на бойцов.
+    public class EventMods
+    {
+        public float SpeedMul = 1f;   // множитель скорости (все)
+        public float DmgMul   = 1f;   // множитель входящего урона (все)
+        public float SizeMul  = 1f;   // множитель размера (все)
+        public float LifestealFrac = 0f; // доля урона, возвращаемая атакующему
+        public bool  Invert;          // инверт управления
+        public bool  Fog;             // туман войны
+        public bool  NoRegen;         // запрет регена
+        public bool  WeaponLock;      // смена оружия заблокирована
+        public bool  ThirdPerson;     // вид от третьего лица
+        public bool  Chase;
+        public float CdMul = 1f;      // множитель кулдаунов стрельбы
+        public float SpreadMul = 1f;  // множитель разброса
+        public float KnockMul = 1f;   // множитель отдачи
+    }
+
+    public class EventDef
+    {
+        public byte   Id;
+        public string Name;
+        public string Desc;
+        public int    DurMs;        // длительность эффекта
+        public int    Weight;       // вес в жребии
+        public Color  Color;
+        public EventEffect Effect;
+        public int    PeriodMs;     // период тика (волны и т.п.)
+        public EventMods Mods = new EventMods();
+        public bool Disabled;
+        // true = событие участвует в Последней битве
+        public bool BrAllowed = true;
+    }
+
     /// <summary>Событие, идущее сейчас: до EndMs по часам симуляции.</summary>
     public class ActiveEvent
     {

@@ -4,6 +4,25 @@ using System.Drawing;
 
 namespace ChaosArena
 {
+    // Оружие: параметры выстрела и снаряда.
+    public class WeaponDef
+    {
+        public byte   Id;
+        public string Name, Tag;
+        public Color  Color;
+        public float  Cd;     // кулдаун, сек
+        public float  Dmg;
+        public float  Speed;  // скорость снаряда
+        public float  Spread; // разброс, рад
+        public float  Life;   // время жизни снаряда, сек
+        public float  Knock;  // отдача себе
+        public int    Count;  // кол-во снарядов за выстрел
+        public float  R;      // радиус попадания
+        public ushort Flags;  // флаги снаряда
+        public float  ExplR;   // радиус взрыва (0 = без взрыва)
+        public float  ExplDmg; // урон взрыва (0 = dmg/2)
+    }
+
     public static class Weapons
     {
         /// <summary>
