@@ -127,7 +127,7 @@ namespace ChaosArena
             {
                 // A null result is cached too, so a rejected or unreachable check is not retried
                 // for 45 s. The unsigned difference stays right when the tick count wraps.
-                if (_cacheAt.TryGetValue(token, out at) && (uint)(Environment.TickCount - at) < Auth.CacheMs)
+                if (_cacheAt.TryGetValue(token, out at) && (uint)(Environment.TickCount - at) < CacheMs)
                     return _cache[token];
             }
             // Two callers with the same uncached token can both query the server. The later answer

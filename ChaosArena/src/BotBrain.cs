@@ -46,7 +46,7 @@ namespace ChaosArena
             // The stored target is checked again every tick, because it can die or change scene
             // between re-plans.
             var target = sim.FindPlayer(bot.BotTargetId);
-            // Invalidno ako je mrtav ili u drugom container-u od bota
+            // цель мертва или в другой сцене — не годится
             if (target != null && (!target.Alive || target.Scene != bot.Scene)) target = null;
 
             float moveX = 0, moveY = 0, aim = bot.Aim;

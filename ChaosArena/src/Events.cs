@@ -209,16 +209,16 @@ namespace ChaosArena
             Ev(l, "ТРЕТЬЕ ЛИЦО", "Камера за спиной, прицел в центре", 10000, 4, 0x5BE7FF, new EventMods { Chase = true }, EventEffect.None, 0);
 
             // Отключаем перспективные события; телепорты, дуэли и сдвиг стен недоступны в королевской битве
-            for (int ti = 0; ti < l.Count; ti++)
+            for (int i = 0; i < l.Count; i++)
             {
                 // Disabled events remain reachable through Get, ByEffect and ByName. Only Pick
                 // skips them.
-                if (l[ti].Mods.ThirdPerson || l[ti].Mods.Chase) l[ti].Disabled = true;
-                EventEffect e0 = l[ti].Effect;
+                if (l[i].Mods.ThirdPerson || l[i].Mods.Chase) l[i].Disabled = true;
+                EventEffect effect = l[i].Effect;
                 // Teleport, Duel and WallsShift events are barred from battle royale here, by
                 // effect. New entries with these effects therefore inherit the restriction without
                 // setting it themselves.
-                if (e0 == EventEffect.Teleport || e0 == EventEffect.Duel || e0 == EventEffect.WallsShift) l[ti].BrAllowed = false;
+                if (effect == EventEffect.Teleport || effect == EventEffect.Duel || effect == EventEffect.WallsShift) l[i].BrAllowed = false;
             }
             return l.ToArray();
         }
@@ -264,9 +264,8 @@ namespace ChaosArena
             // Pick makes two passes over All: one to sum eligible weights, one to walk the same
             // weights down to the drawn value. This avoids allocating a filtered list.
             int total = 0;
-            int i = 0;
-            for (i = 0; i < All.Length; i++)
-                 if (IsEligible(All[i], allowHammer, avoidId, mode)) total += All[i].Weight;
+            for (int i = 0; i < All.Length; i++)
+                if (IsEligible(All[i], allowHammer, avoidId, mode)) total += All[i].Weight;
             // If the filter leaves nothing, All[0] is returned without checking eligibility. It
             // can therefore be disabled, mode-incompatible or equal to avoidId.
             if (total <= 0) return All[0];

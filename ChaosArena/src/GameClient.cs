@@ -16,7 +16,7 @@ namespace ChaosArena
         public ushort MyId;
         public bool Connected;
         public GameMode Mode;
-        public float MainW = 1600f, MainH = 900f, RespW = 1100, RespH = 760;
+        public float MainW = World.ChaosW, MainH = World.ChaosH, RespW = World.RespW, RespH = World.RespH;
         public readonly List<Proto.RosterEntry> Roster = new List<Proto.RosterEntry>();
 
         TcpClient _tcp;
@@ -83,26 +83,26 @@ namespace ChaosArena
                 }
                 else
                 {
-                _tcp = new TcpClient(System.Net.Sockets.AddressFamily.InterNetwork);
-                _tcp.NoDelay = true;
-                var ar = _tcp.BeginConnect(host, port, null, null);
-                // Waits on BeginConnect to put a 5-second limit on connecting.
-                if (!ar.AsyncWaitHandle.WaitOne(5000)) { Error = "Не удалось подключиться за 5 секунд: " + host + ":" + port; return false; }
-                _tcp.EndConnect(ar);
-                _stream = _tcp.GetStream();
-                _stream.ReadTimeout = 8000;
-                _stream.WriteTimeout = 4000;
+                    _tcp = new TcpClient(AddressFamily.InterNetwork);
+                    _tcp.NoDelay = true;
+                    var ar = _tcp.BeginConnect(host, port, null, null);
+                    // Waits on BeginConnect to put a 5-second limit on connecting.
+                    if (!ar.AsyncWaitHandle.WaitOne(5000)) { Error = "Не удалось подключиться за 5 секунд: " + host + ":" + port; return false; }
+                    _tcp.EndConnect(ar);
+                    _stream = _tcp.GetStream();
+                    _stream.ReadTimeout = 8000;
+                    _stream.WriteTimeout = 4000;
                 }
                 // The hello carries the name, the avatar and the token. A null token goes out as
                 // an empty string.
-                byte[] hello = Wire.Frame(1, w => { Proto.WriteString(w, name); Proto.WriteBytes(w, avatar); Proto.WriteString(w, Token ?? ""); });
+                byte[] hello = Wire.Frame((byte)MsgType.Hello, w => { Proto.WriteString(w, name); Proto.WriteBytes(w, avatar); Proto.WriteString(w, Token ?? ""); });
                 lock (_sendLock) _stream.Write(hello, 0, hello.Length);
 
                 byte[] resp = Wire.ReadFrame(_stream);
                 if (resp == null || resp.Length < 1) { Error = "Сервер не ответил"; return false; }
                 // Code 21 is a refusal carrying a reason string, and code 20 is acceptance.
                 // Anything else aborts the connection.
-                if (resp[0] == 21)
+                if (resp[0] == (byte)MsgType.Reject)
                 {
                     using (var r = new BinaryReader(new MemoryStream(resp, 1, resp.Length - 1))) Error = Proto.ReadString(r);
                     return false;
@@ -112,9 +112,9 @@ namespace ChaosArena
                 {
                     MyId = r.ReadUInt16();
                     int proto = r.ReadInt32();
-                    // The server must report protocol version 6. Any other value aborts before a
+                    // The server must report this protocol version. Any other value aborts before a
                     // session starts.
-                    if (proto != 6) { Error = "Несовпадение версий протокола"; return false; }
+                    if (proto != Proto.Version) { Error = "Несовпадение версий протокола"; return false; }
                     Mode = (GameMode)r.ReadByte();
                     MainW = r.ReadSingle(); MainH = r.ReadSingle(); RespW = r.ReadSingle(); RespH = r.ReadSingle();
                 }
@@ -186,7 +186,7 @@ namespace ChaosArena
                                 OnRosterChanged?.Invoke();
                             }
                             break;
-                        case 21:
+                        case (byte)MsgType.Reject:
                             // A mid-session code 21 only records the reason. The loop runs on
                             // until the stream ends, and the reason is then passed to
                             // OnDisconnected.
@@ -209,7 +209,7 @@ namespace ChaosArena
         public void SendInput(byte flags, sbyte mx, sbyte my, float aim)
         {
             if (!Connected || _closed) return;     // без шума при разрыве
-            byte[] f = Wire.Frame(2, w =>
+            byte[] f = Wire.Frame((byte)MsgType.Input, w =>
             {
                 w.Write(flags); w.Write(mx); w.Write(my); w.Write(aim);
             });
@@ -219,28 +219,28 @@ namespace ChaosArena
         public void SendChat(string text)
         {
             if (!Connected || _closed || string.IsNullOrEmpty(text)) return;
-            byte[] f = Wire.Frame(7, w => Proto.WriteString(w, text));
+            byte[] f = Wire.Frame((byte)MsgType.Chat, w => Proto.WriteString(w, text));
             SendRaw(f);
         }
 
         public void SendReady()
         {
             if (!Connected || _closed) return;
-            byte[] f = Wire.Frame(6, w => { });
+            byte[] f = Wire.Frame((byte)MsgType.Ready, w => { });
             SendRaw(f);
         }
 
         public void SendSetMode(byte sel)     // смена режима игры
         {
             if (!Connected || _closed) return;
-            byte[] f = Wire.Frame(5, w => w.Write(sel));
+            byte[] f = Wire.Frame((byte)MsgType.SetMode, w => w.Write(sel));
             SendRaw(f);
         }
 
         public void SendBan(ushort targetId)
         {
             if (!Connected || _closed) return;
-            byte[] f = Wire.Frame(3, w => w.Write(targetId));
+            byte[] f = Wire.Frame((byte)MsgType.BanReq, w => w.Write(targetId));
             SendRaw(f);
         }
 
@@ -256,9 +256,9 @@ namespace ChaosArena
             {
                 if (_stream != null)
                 {
-                    // Frame type 4 is sent as a farewell before closing. Errors are ignored
+                    // A Leave frame is sent as a farewell before closing. Errors are ignored
                     // because the link may already be gone.
-                    byte[] f = Wire.Frame(4, null);
+                    byte[] f = Wire.Frame((byte)MsgType.Leave, null);
                     lock (_sendLock) _stream.Write(f, 0, f.Length);
                 }
             }

@@ -236,7 +236,7 @@ namespace ChaosArena
                 foreach (var p in s.Players)
                 {
                     if (p.Id == me.Id || !p.Alive || p.Scene != me.Scene) continue;
-                    if (MathX.Dist(w.X, w.Y, p.X, p.Y) <= 18f * s.SizeMul + 10f) { _client.SendBan(p.Id); return; }
+                    if (MathX.Dist(w.X, w.Y, p.X, p.Y) <= World.BasePlayerR * s.SizeMul + 10f) { _client.SendBan(p.Id); return; }
                 }
             }
             _fire = true;
@@ -494,7 +494,7 @@ namespace ChaosArena
                 using (var bb = new SolidBrush(Weapons.Get(b.Weapon).Color)) g.FillEllipse(bb, b.X - b.R, b.Y - b.R, b.R * 2, b.R * 2);
             }
 
-            float r = 18f * s.SizeMul;
+            float r = World.BasePlayerR * s.SizeMul;
             foreach (var p in s.Players)
             {
                 if (p.Scene != scene || !p.Alive) continue;
@@ -618,12 +618,12 @@ namespace ChaosArena
                 if (me.Alive && me.Scene == 1)
                 { Center(g, "арена возрождения: фрагов " + me.RespawnKills + " из " + Sim.RespawnKillsToReturn + " до возвращения", _font, Pal.Warn, cy); cy += 26; }
                 if (me.State == 1) Center(g, "возрождение…", _huge, Pal.Dim, ViewH / 2 - 20);
-                if (me.State == 2)
+                if (me.State == PlayerState.Banned)
                 {
                     Center(g, "ТЫ ЗАБАНЕН: ещё " + Clock((int)me.BanMs), _huge, Pal.Danger, ViewH / 2 - 40);
                     Center(g, "забанил " + me.BanBy, _font, Pal.Text, ViewH / 2 + 6);
                 }
-                if (me.State == 3 && !s.Lobby) Center(g, "ты наблюдаешь — вступишь в следующем раунде", _big, Pal.Dim, ViewH - 120);
+                if (me.State == PlayerState.Spectator && !s.Lobby) Center(g, "ты наблюдаешь — вступишь в следующем раунде", _big, Pal.Dim, ViewH - 120);
             }
             if (s.Phase == 1)
                 Center(g, "раунд выиграл " + s.Winner + " · новый через " + (s.TimeLeft / 1000 + 1) + " с", _huge, Pal.Good, ViewH / 2 - 100);
@@ -710,8 +710,8 @@ namespace ChaosArena
                 Write(g, p.Deaths.ToString(), _font, Pal.Text, 730, y + 2);
                 string st;
                 if (p.State == 1) st = "мёртв";
-                else if (p.State == 2) st = "бан " + Clock((int)p.BanMs);
-                else if (p.State == 3) st = s.Lobby && (p.Flags & 4) != 0 ? "готов" : "смотрит";
+                else if (p.State == PlayerState.Banned) st = "бан " + Clock((int)p.BanMs);
+                else if (p.State == PlayerState.Spectator) st = s.Lobby && (p.Flags & 4) != 0 ? "готов" : "смотрит";
                 else st = p.Scene == 1 ? "арена возрождения" : "в бою";
                 Write(g, st, _small, Pal.Dim, 810, y + 4);
                 y += 30;

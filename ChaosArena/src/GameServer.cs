@@ -178,9 +178,9 @@ namespace ChaosArena
             {
                 // The 16-player limit counts bots too. The check and AddPlayer share one lock, so
                 // two joins cannot both take the last slot.
-                if (Sim.Players.Count >= 16)
+                if (Sim.Players.Count >= World.MaxPlayers)
                 {
-                    conn.SendReject("Сервер полон (" + 16 + " игроков)");
+                    conn.SendReject("Сервер полон (" + World.MaxPlayers + " игроков)");
                     return false;
                 }
                 sp = Sim.AddPlayer(name);
@@ -193,7 +193,7 @@ namespace ChaosArena
                 welcome = Wire.Frame(20, w =>
                 {
                     w.Write(sp.Id);
-                    w.Write(6);
+                    w.Write(Proto.Version);
                     w.Write((byte)Mode);
                     w.Write(Sim.Main.W); w.Write(Sim.Main.H);
                     w.Write(Sim.Resp.W); w.Write(Sim.Resp.H);
@@ -299,8 +299,8 @@ namespace ChaosArena
                 {
                     var tc = (ClientConn)target.Conn;
                     string key = (tc.IP + "|" + target.Name).ToLowerInvariant();
-                    // 300000 ms is the 5 minutes quoted to the banned player.
-                    _bans[key] = DateTime.UtcNow.AddMilliseconds(300000);
+                    // BanMs is the 5 minutes quoted to the banned player.
+                    _bans[key] = DateTime.UtcNow.AddMilliseconds(Sim.BanMs);
                 }
                 var p = Sim.FindPlayer(conn.PlayerId);
                 string by = p != null ? p.Name : conn.Name;

@@ -19,7 +19,7 @@ public class LanBeacon : IDisposable {
         while (_run) {
             try {
                 int count = 0; try { count = _count(); } catch { }
-                string msg = "CHAOSARENA|2|" + _name + "|" + _gamePort + "|" + count + "|" + 16;
+                string msg = "CHAOSARENA|2|" + _name + "|" + _gamePort + "|" + count + "|" + World.MaxPlayers;
                 byte[] data = Encoding.UTF8.GetBytes(msg);
                 _udp.Send(data, data.Length, dest);
             } catch { }

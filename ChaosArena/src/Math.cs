@@ -58,7 +58,7 @@ namespace ChaosArena
             nx = MathX.Clamp(px, X, Right);
             ny = MathX.Clamp(py, Y, Bottom);
         }
-        // résolution circle vs AABB: normal pointe vers l'extérieur du mur
+        // круг против прямоугольника стены: нормаль смотрит из стены наружу
         public bool CircleHit(float cx, float cy, float r, out float nx, out float ny, out float pen)
         {
             nx = 0; ny = 0; pen = 0;
@@ -74,7 +74,7 @@ namespace ChaosArena
                 nx = dx / d; ny = dy / d; pen = r - d;
                 return true;
             }
-            // centre à l'intérieur: on pousse sur l'axe le plus court
+            // центр внутри: выталкиваем по кратчайшей оси
             float left = cx - X, right = Right - cx, top = cy - Y, bottom = Bottom - cy;
             // Centre is inside or on an edge: pushes out through the nearest side.
             float m = left; nx = -1; ny = 0;

@@ -288,10 +288,8 @@ namespace ChaosArena
                     s.Events.Add(ev);
                 }
             }
-            uint wv;
-            s.WallsMain = ReadWalls(r, out wv); s.WallVerMain = wv;
-            uint wv2;
-            s.WallsResp = ReadWalls(r, out wv2); s.WallVerResp = wv2;
+            s.WallsMain = ReadWalls(r, out s.WallVerMain);
+            s.WallsResp = ReadWalls(r, out s.WallVerResp);
             {
                 int n = r.ReadByte();
                 for (int i = 0; i < n; i++)
@@ -435,7 +433,7 @@ namespace ChaosArena
                 Writer = new BinaryWriter(Stream, Encoding.UTF8);
                 // Placeholder for the length, overwritten in Finish once the payload size is
                 // known.
-                Writer.Write((int)0);
+                Writer.Write(0);
                 Writer.Write(msgType);
             }
 

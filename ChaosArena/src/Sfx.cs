@@ -109,8 +109,8 @@ namespace ChaosArena
             {
                 float t = (float)i / n;                      // 0..1 по времени
                 float f = f0 + (f1 - f0) * t;                // линейный свип
-                // Phase is accumulated per sample so the sweep stays continuous; 6.2831855 is 2π.
-                phase += f / rate * 6.2831855f;
+                // Phase is accumulated per sample so the sweep stays continuous.
+                phase += f / rate * MathX.TwoPi;
                 // огибающая: быстрый подъём, линейный спад
                 float env = (1f - t) * (t < 0.02f ? t / 0.02f : 1f);
                 float sample = (float)Math.Sin(phase) * (1f - noise)

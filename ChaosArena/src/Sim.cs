@@ -101,15 +101,16 @@ namespace ChaosArena
             RoundEndsAt = RoundMs;
             NextEventAt = 7000;
             NextPickupAt = 9000;
-      // InitZone reads the arena built above.
-      InitZone(); }
+            // InitZone reads the arena built above.
+            InitZone();
+        }
 
         private void BuildWorld()
         {
             if (Mode == GameMode.BattleRoyale)
             {
-                Main = new Arena(6200, 3400);
-                Resp = new Arena(1100, 760);
+                Main = new Arena(World.BrW, World.BrH);
+                Resp = new Arena(World.RespW, World.RespH);
                 Main.Generate(Rng, 64, 60f, 200f, 90f, 1100f);
                 Main.BuildEdgeSpawns(Rng, 150f);
                 Resp.Generate(Rng, 6, 50f, 120f, 70f, 420f);
@@ -118,8 +119,8 @@ namespace ChaosArena
             }
             else
             {
-                Main = new Arena(1600, 900);
-                Resp = new Arena(1100, 760);
+                Main = new Arena(World.ChaosW, World.ChaosH);
+                Resp = new Arena(World.RespW, World.RespH);
                 Main.Generate(Rng, 10, 80f, 150f, 60f, 620f);
                 Resp.Generate(Rng, 5, 60f, 120f, 60f, 380f);
                 RoundMs = 150000;
@@ -129,7 +130,7 @@ namespace ChaosArena
 
         public float RadiusOf(SimPlayer p)
         {
-            return 18f * SizeMul;
+            return World.BasePlayerR * SizeMul;
         }
 
         // ----------------------------------------------------------------
@@ -149,7 +150,7 @@ namespace ChaosArena
             bool firstInLobby = AutoStart && !RoundStarted && !LobbyMode;
             if (firstInLobby) StartRound();
             bool asSpectator = LobbyMode || (Phase == 0 && AutoStart && !firstInLobby);
-            p.State = asSpectator ? (byte)3 : (byte)0;
+            p.State = asSpectator ? PlayerState.Spectator : PlayerState.Playing;
             p.Hp = 100f;
             p.WeaponId = (byte)Rng.Next(Weapons.All.Length);
             p.NextWeaponAt = Now + (long)Rng.Range(6000f, 10000f);
@@ -163,7 +164,7 @@ namespace ChaosArena
 
         private int PickFreeSlot()
         {
-            bool[] used = new bool[16];
+            bool[] used = new bool[World.MaxPlayers];
             for (int i = 0; i < Players.Count; i++)
             {
                 int s = Players[i].Slot;
@@ -193,7 +194,7 @@ namespace ChaosArena
             for (int i = 0; i < Players.Count; i++)
             {
                 var p = Players[i];
-                if (p.State == 0 && p.Scene == scene) c++;
+                if (p.State == PlayerState.Playing && p.Scene == scene) c++;
             }
             return c;
         }
@@ -248,7 +249,7 @@ namespace ChaosArena
                 if (p.IsBot) continue;
                 info.Total++;
                 if (p.Ready) info.Ready++;
-                if (p.State == 3) info.Spectators++;
+                if (p.State == PlayerState.Spectator) info.Spectators++;
             }
             info.StartsAt = LobbyStartAt;
             return info;
@@ -299,11 +300,10 @@ namespace ChaosArena
             LifestealFrac = 0f;
             InvertAxes = false; FogOn = false; RouletteOn = false; TeleportOn = false; MeteorsOn = false; PizzaOn = false;
             NoRegen = false; WeaponLock = false; ThirdPerson = false; Chase = false;
-            for (int i2 = 0; i2 < ActiveEvents.Count; i2++)
+            for (int i = 0; i < ActiveEvents.Count; i++)
             {
-                var a0 = ActiveEvents[i2];
-                var def0 = a0.Def;
-                var m = def0.Mods;
+                var def = ActiveEvents[i].Def;
+                var m = def.Mods;
                 if (m != null)
                 {
                     SpeedMul *= m.SpeedMul; DmgMul *= m.DmgMul; SizeMul *= m.SizeMul; CdMul *= m.CdMul;
@@ -316,12 +316,12 @@ namespace ChaosArena
                     if (m.Chase) Chase = true;
                     if (m.LifestealFrac > LifestealFrac) LifestealFrac = m.LifestealFrac;
                 }
-                switch (def0.Effect)
+                switch (def.Effect)
                 {
-                    case EventEffect.Meteor: MeteorsOn = true; MeteorPeriod = Math.Max(150, def0.PeriodMs); break;
-                    case EventEffect.Pizza: PizzaOn = true; PizzaPeriod = Math.Max(150, def0.PeriodMs); break;
-                    case EventEffect.Roulette: RouletteOn = true; RoulettePeriod = Math.Max(300, def0.PeriodMs); break;
-                    case EventEffect.Teleport: TeleportOn = true; TeleportPeriod = Math.Max(400, def0.PeriodMs); break;
+                    case EventEffect.Meteor: MeteorsOn = true; MeteorPeriod = Math.Max(150, def.PeriodMs); break;
+                    case EventEffect.Pizza: PizzaOn = true; PizzaPeriod = Math.Max(150, def.PeriodMs); break;
+                    case EventEffect.Roulette: RouletteOn = true; RoulettePeriod = Math.Max(300, def.PeriodMs); break;
+                    case EventEffect.Teleport: TeleportOn = true; TeleportPeriod = Math.Max(400, def.PeriodMs); break;
                 }
             }
         }
@@ -339,7 +339,7 @@ namespace ChaosArena
             if (Phase == 0 && Now >= NextEventAt)
             {
                 bool hammerMode = false;
-                for (int i2 = 0; i2 < Players.Count; i2++) if (Players[i2].HasHammer) hammerMode = true;
+                for (int i = 0; i < Players.Count; i++) if (Players[i].HasHammer) hammerMode = true;
                 // The flag passed to Events.Pick is false while anyone holds a hammer or at most
                 // one player is alive in the main scene.
                 var def = Events.Pick(Rng, !hammerMode && AliveCount(0) > 1, LastEventId, Mode);
@@ -648,12 +648,12 @@ namespace ChaosArena
             {
                 var p = Players[i];
                 // States: 0 alive, 1 waiting to respawn, 2 banned, 3 spectator.
-                if (p.State == 2)
+                if (p.State == PlayerState.Banned)
                 {
                     if (Now >= p.BannedUntil) Unban(p);
                     continue;
                 }
-                if (p.State == 3) continue;
+                if (p.State == PlayerState.Spectator) continue;
                 if (p.State == 1)
                 {
                     if (Now >= p.RespawnAt)
@@ -669,7 +669,7 @@ namespace ChaosArena
 
                 var arena = p.ArenaOf(this);
                 float r = RadiusOf(p);
-                float speed = 250f * SpeedMul;
+                float speed = World.BaseSpeed * SpeedMul;
                 if (Now < p.SlowUntil) speed *= 0.5f;
 
                 float x = p.X, y = p.Y;
@@ -734,7 +734,7 @@ namespace ChaosArena
 
         private void RespawnInMain(SimPlayer p)
         {
-            p.State = 0;
+            p.State = PlayerState.Playing;
             p.Scene = 0;
             p.Hp = 100f;
             p.ImpX = 0; p.ImpY = 0;
@@ -759,7 +759,7 @@ namespace ChaosArena
 
         private void RespawnInRespawnArena(SimPlayer p)
         {
-            p.State = 0;
+            p.State = PlayerState.Playing;
             p.Scene = 1;
             p.Hp = 100f;
             p.ImpX = 0; p.ImpY = 0;
@@ -774,7 +774,7 @@ namespace ChaosArena
 
         private void SendToRespawnArena(SimPlayer p)
         {
-            p.State = 0;
+            p.State = PlayerState.Playing;
             p.Scene = 1;
             p.Hp = 100f;
             p.ImpX = 0; p.ImpY = 0;
@@ -792,7 +792,7 @@ namespace ChaosArena
 
         private void MakeSpectator(SimPlayer p, string reason)
         {
-            p.State = 3;
+            p.State = PlayerState.Spectator;
             p.Scene = 0;
             p.Hp = 0f;
             p.HasHammer = false;
@@ -805,7 +805,7 @@ namespace ChaosArena
         {
             if (Mode != GameMode.BattleRoyale) return;
             if (AliveCount(0) <= 2) return;
-            p.State = 0;
+            p.State = PlayerState.Playing;
             p.Scene = 0;
             p.Hp = 100f;
             p.RespawnKills = 0;
@@ -834,7 +834,7 @@ namespace ChaosArena
             {
                 var p = Players[i];
                 if (p.Scene != 1) continue;
-                if (p.State == 2) continue;
+                if (p.State == PlayerState.Banned) continue;
                 MakeSpectator(p, "наблюдение");
             }
         }
@@ -1256,7 +1256,7 @@ namespace ChaosArena
             for (int i = 0; i < Players.Count; i++)
             {
                 var p = Players[i];
-                if (p.State == 2) continue;
+                if (p.State == PlayerState.Banned) continue;
                 // Strict >, so on a tie the earlier player in the list wins. Banned players are
                 // never chosen.
                 if (best == null || p.Kills > best.Kills) best = p;
@@ -1300,12 +1300,12 @@ namespace ChaosArena
             Bullets.Clear();
             Pickups.Clear();
             WallsShifting = false;
-            for (int i2 = 0; i2 < Players.Count; i2++)
+            for (int i = 0; i < Players.Count; i++)
             {
-                var pw = Players[i2];
+                var p = Players[i];
                 // Spectators get a fresh spawn here; the loop below resets them again with
                 // everyone else.
-                if (pw.State == 3) { pw.State = 0; pw.Hp = 100f; float sx, sy; Main.PickSpawn(Rng, pw.Slot, out sx, out sy); pw.X = sx; pw.Y = sy; pw.Scene = 0; }
+                if (p.State == PlayerState.Spectator) { p.State = PlayerState.Playing; p.Hp = 100f; float sx, sy; Main.PickSpawn(Rng, p.Slot, out sx, out sy); p.X = sx; p.Y = sy; p.Scene = 0; }
             }
             if (Mode == GameMode.BattleRoyale)
             {
@@ -1329,9 +1329,9 @@ namespace ChaosArena
                 p.NextFireAt = 0; p.SlowUntil = 0;
                 // Banned players keep state 2 and their ban timer across rounds. Everyone else is
                 // reset to alive in the main scene.
-                if (p.State != 2)
+                if (p.State != PlayerState.Banned)
                 {
-                    p.State = 0;
+                    p.State = PlayerState.Playing;
                     p.Scene = 0;
                     p.Hp = 100f;
                     p.WeaponId = (byte)Rng.Next(Weapons.All.Length);
@@ -1362,8 +1362,8 @@ namespace ChaosArena
             if (t.Banned) { reason = "уже забанен"; return false; }
             // The ban lasts BanMs (300000 ms = 5 min). The target's hammer is removed, and the
             // holder's is used up.
-            t.BannedUntil = Now + (long)BanMs;
-            t.State = 2;
+            t.BannedUntil = Now + BanMs;
+            t.State = PlayerState.Banned;
             t.Hp = 0f;
             t.BannedBy = holder.Name;
             t.HasHammer = false; t.HammerUntil = 0;
@@ -1485,7 +1485,7 @@ namespace ChaosArena
             s.Tps = ThirdPerson;
             // The room's third-person setting also turns on chase view.
             s.Chase = Chase || ForceThirdPerson;
-      s.Lobby = LobbyMode && !RoundStarted;
+            s.Lobby = LobbyMode && !RoundStarted;
             for (int i = 0; i < ActiveEvents.Count; i++)
             {
                 var e = new EventSnap();

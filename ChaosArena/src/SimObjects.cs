@@ -41,8 +41,8 @@ public class SimPlayer {
     /// <summary>
     /// State 0 means alive and 2 means banned. Any other value counts as neither.
     /// </summary>
-    public bool Alive { get { return State == 0; } }
-    public bool Banned { get { return State == 2; } }
+    public bool Alive { get { return State == PlayerState.Playing; } }
+    public bool Banned { get { return State == PlayerState.Banned; } }
     /// <summary>
     /// Scene 1 maps to the Resp arena. Every other value maps to Main.
     /// </summary>

@@ -38,7 +38,7 @@ namespace ChaosArena
         /// <summary>
         /// State 0 is alive. State 1 in scene 1 means the player is in the respawn arena.
         /// </summary>
-        public bool Alive { get { return State == 0; } }
+        public bool Alive { get { return State == PlayerState.Playing; } }
         public bool InRespawnArena { get { return State == 1 && Scene == 1; } }
         public string Name = "";
         public string BanBy = "";

@@ -715,7 +715,7 @@ namespace ChaosArena
                 Thread.Sleep(500);
                 var snapBan = c1.Latest;
                 var victim = snapBan.Find(c2.MyId);
-                Check(victim != null && victim.State == (byte)PlayerState.Banned, "цель забанена через сеть");
+                Check(victim != null && victim.State == PlayerState.Banned, "цель забанена через сеть");
                 // 290000 leaves up to 10 s of slack against the full 300000 ms.
                 Check(victim != null && victim.BanMs > 290000, "таймер бана ~5 минут (" + (victim != null ? (int)victim.BanMs : 0) + " мс)");
                 var c3 = new GameClient();

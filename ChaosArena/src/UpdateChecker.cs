@@ -298,7 +298,7 @@ public static class UpdateChecker
         /// Until the work ends it holds a cancellation: a window closed by the user before then
         /// counts as failed.
         /// </summary>
-        private readonly Exception[] _error = { new OperationCanceledException("загрузка прервана") };
+        private Exception _error = new OperationCanceledException("загрузка прервана");
         public ProgressForm(string text, Action work)
         {
             _work = work;
@@ -318,15 +318,15 @@ public static class UpdateChecker
                 // A background thread does not keep the process alive if the form goes away first.
                 new Thread(delegate()
                 {
-                    try { _work(); _error[0] = null; }
-                    catch (Exception ex) { _error[0] = ex; }
+                    try { _work(); _error = null; }
+                    catch (Exception ex) { _error = ex; }
                     // Close has to run on the UI thread; the try covers the form's handle already
                     // being gone.
                     try { BeginInvoke((Action)delegate() { Close(); }); } catch { }
                 }) { IsBackground = true }.Start();
             };
         }
-        public Exception Error { get { return _error[0]; } }
+        public Exception Error { get { return _error; } }
     }
 }
 }

@@ -16,8 +16,8 @@ namespace ChaosArena
     public static class World
     {
         // Arena sizes: classic chaos arena, battle royale, respawn room.
-        public const float ChaosW = 1600f, ChaosH = 900f; // classic metric CURRENT SIZE EXACTLY
-        public const float BrW = 6200f, BrH = 3400f;      // BR — LARGE
+        public const float ChaosW = 1600f, ChaosH = 900f;
+        public const float BrW = 6200f, BrH = 3400f;
         public const float RespW = 1100f, RespH = 760f;
         public const float BasePlayerR = 18f;
         public const float BaseSpeed = 250f;
